@@ -1,0 +1,4 @@
+[Setup]
+AppName=Example
+AppVersion={#AppVersion}
+DefaultDirName={pf}\Example
