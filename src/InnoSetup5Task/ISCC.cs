@@ -100,7 +100,7 @@ namespace InnoSetup5Task
 					{
 						path = this.ToolName;
 
-						foreach (var dir in Environment.GetEnvironmentVariable("Path").Split(Path.PathSeparator))
+						foreach (var dir in Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator))
 						{
 							var tryPath = Path.Combine(dir, this.ToolName);
 							if (File.Exists(tryPath))

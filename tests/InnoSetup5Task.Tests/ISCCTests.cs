@@ -15,7 +15,7 @@ namespace InnoSetup5Task.Tests
 		private readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
 		/// <summary>
-		/// ISCC タスクを呼ぶプロジェクトを書いて dotnet msbuild で実行します。ISCC.exe は via（property）で見つけさせます。
+		/// ISCC タスクを呼ぶプロジェクトを書いて dotnet msbuild で実行します。ISCC.exe は via（property、IS5_HOME または PATH）で見つけさせます。
 		/// </summary>
 		private (int ExitCode, string Log) Build(string via, string attributes = "", string script = "setup.iss")
 		{
@@ -27,6 +27,14 @@ namespace InnoSetup5Task.Tests
 </Project>");
 			var start = new ProcessStartInfo("dotnet", "msbuild setup.proj -v:n -nr:false") { WorkingDirectory = this.dir, RedirectStandardOutput = true };
 			start.Environment.Remove("IS5_HOME");
+			if (via == "IS5_HOME")
+			{
+				start.Environment["IS5_HOME"] = Stubs;
+			}
+			if (via == "PATH")
+			{
+				start.Environment["PATH"] = Stubs + Path.PathSeparator + start.Environment["PATH"];
+			}
 			using var process = Process.Start(start);
 			var log = process.StandardOutput.ReadToEnd();
 			process.WaitForExit();
@@ -52,6 +60,17 @@ namespace InnoSetup5Task.Tests
 
 			Assert.NotEqual(0, exitCode);
 			Assert.Contains("error", log);
+		}
+
+		[Theory]
+		[InlineData("IS5_HOME")]
+		[InlineData("PATH")]
+		public void FindsCompilerThroughIs5HomeVariableOrPath(string via)
+		{
+			var (exitCode, log) = this.Build(via);
+
+			Assert.True(exitCode == 0, log);
+			Assert.True(File.Exists(Path.Combine(this.dir, "Output", "setup.exe")), log);
 		}
 	}
 }
