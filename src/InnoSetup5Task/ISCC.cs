@@ -156,7 +156,7 @@ namespace InnoSetup5Task
 		public ISCC()
 			: base()
 		{
-			ScriptFile = OutputBaseFilename = this.OutputDir = null;
+			this.ScriptFile = this.OutputBaseFilename = this.OutputDir = null;
 			this.Quiet = false;
 		}
 	}
